@@ -56,12 +56,17 @@ internal class WebViewHost : Form
     {
         channel = pipeName;
         environment = shared;
-        var security = new PipeSecurity();
+        // Off Windows (Mono) the pipe is a Unix socket that takes no PipeSecurity.
+        PipeSecurity security = null;
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        {
+        security = new PipeSecurity();
         // Inherited rules are disabled and not copied, so the only rule on the pipe grants the
         // current user access.
         security.SetAccessRuleProtection(true, false);
         security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
             PipeAccessRights.FullControl, AccessControlType.Allow));
+        }
         // One instance, inbound only. ReadCommands serves a single connection and closes the
         // window when that connection ends.
         commands = new NamedPipeServerStream(pipeName, PipeDirection.In, 1,
