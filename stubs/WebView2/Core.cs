@@ -191,6 +191,7 @@ namespace Microsoft.Web.WebView2.Core
         private CoreWebView2WebErrorStatus? failure;
         private int historyIndex;
         private object[] history = new object[0];
+        private Task historyRead = Task.FromResult(0);
         private string popupUrl, popupTarget;
 
         internal string TargetId { get; private set; }
@@ -298,7 +299,11 @@ namespace Microsoft.Web.WebView2.Core
                 if ((string)p["frameId"] == TargetId) Navigated((string)p["url"]);
                 break;
             case "Page.loadEventFired":
-                Completed(failure == null, failure ?? CoreWebView2WebErrorStatus.Unknown);
+                // Completed once the history is read, so CanGoBack already counts this page.
+                var status = failure;
+                failure = null;
+                historyRead.ContinueWith(t => Completed(status == null, status ?? CoreWebView2WebErrorStatus.Unknown),
+                    TaskScheduler.FromCurrentSynchronizationContext());
                 break;
             case "Page.frameAttached":
                 var child = frames[(string)p["frameId"]] = new CoreWebView2Frame(this, (string)p["frameId"]);
@@ -357,7 +362,11 @@ namespace Microsoft.Web.WebView2.Core
                     // A failed document shows an error page whose load completes the navigation;
                     // a cancelled one completes it at once.
                     failure = Status((string)p["errorText"]);
-                    if (failure == CoreWebView2WebErrorStatus.OperationCanceled) Completed(false, failure.Value);
+                    if (failure == CoreWebView2WebErrorStatus.OperationCanceled)
+                    {
+                        failure = null;
+                        Completed(false, CoreWebView2WebErrorStatus.OperationCanceled);
+                    }
                 }
                 break;
             case "Inspector.targetCrashed":
@@ -392,7 +401,6 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Completed(bool success, CoreWebView2WebErrorStatus status)
         {
-            failure = null;
             if (NavigationCompleted != null)
                 NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs
                 {
@@ -405,13 +413,18 @@ namespace Microsoft.Web.WebView2.Core
             if (ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = kind });
         }
 
-        private async void Navigated(string url)
+        private void Navigated(string url)
         {
             if (url != Source)
             {
                 Source = url;
                 if (SourceChanged != null) SourceChanged(this, new CoreWebView2SourceChangedEventArgs());
             }
+            historyRead = ReadHistory();
+        }
+
+        private async Task ReadHistory()
+        {
             try
             {
                 var entries = await Call("Page.getNavigationHistory", "{}");
