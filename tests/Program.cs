@@ -151,3 +151,49 @@ sealed class Pages : IDisposable
 
     public void Dispose() { listener.Close(); }
 }
+
+// A parent window of the test's own, on the test command's X display, through libX11.
+static class X11
+{
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XCreateSimpleWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height, uint border, ulong borderColor, ulong background);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XMapWindow(IntPtr display, IntPtr window);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, byte[] data, int count);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] public static extern int XSync(IntPtr display, bool discard);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XGetWindowAttributes(IntPtr display, IntPtr window, int[] attributes);
+    public static readonly IntPtr Display = XOpenDisplay(IntPtr.Zero);
+
+    // A mapped window of this process (_NET_WM_PID), with a class name when one is given.
+    public static IntPtr Window(IntPtr parent, string className = null)
+    {
+        var window = XCreateSimpleWindow(Display, parent == IntPtr.Zero ? XDefaultRootWindow(Display) : parent, 0, 0, 640, 480, 0, 0, 0);
+        XChangeProperty(Display, window, XInternAtom(Display, "_NET_WM_PID", false), (IntPtr)6, 32, 0,
+            BitConverter.GetBytes((long)Process.GetCurrentProcess().Id), 1);
+        if (className != null)
+        {
+            var name = System.Text.Encoding.ASCII.GetBytes(className + "\0" + className + "\0");
+            XChangeProperty(Display, window, (IntPtr)67, (IntPtr)31, 8, 0, name, name.Length);
+        }
+        XMapWindow(Display, window);
+        XSync(Display, false);
+        return window;
+    }
+
+    public static List<IntPtr> Children(IntPtr window)
+    {
+        IntPtr root, parent, children; int count;
+        XQueryTree(Display, window, out root, out parent, out children, out count);
+        return Enumerable.Range(0, count).Select(i => System.Runtime.InteropServices.Marshal.ReadIntPtr(children, i * IntPtr.Size)).ToList();
+    }
+
+    // x, y, width, height and whether it is shown (map state IsViewable), from the 64-bit XWindowAttributes.
+    public static int[] Geometry(IntPtr window)
+    {
+        var attributes = new int[64];
+        XGetWindowAttributes(Display, window, attributes);
+        return new[] { attributes[0], attributes[1], attributes[2], attributes[3], attributes[23] == 2 ? 1 : 0 };
+    }
+}

@@ -302,6 +302,7 @@ namespace Microsoft.Web.WebView2.Core
                 // Completed once the history is read, so CanGoBack already counts this page.
                 var status = failure;
                 failure = null;
+                historyRead = ReadHistory();
                 historyRead.ContinueWith(t => Completed(status == null, status ?? CoreWebView2WebErrorStatus.Unknown),
                     TaskScheduler.FromCurrentSynchronizationContext());
                 break;
