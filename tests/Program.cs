@@ -25,7 +25,7 @@ sealed class Program : IDisposable
     public Program(string name, string arguments, params string[] environment)
     {
         var folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine(name, "bin"));
-        Process.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, name + ".exe") + "\" " + arguments.Replace("$folder", Folder))
+        Process.StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, Path.GetFileName(name) + ".exe") + "\" " + arguments.Replace("$folder", Folder))
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
         };
@@ -33,7 +33,7 @@ sealed class Program : IDisposable
         Process.OutputDataReceived += (s, e) =>
         {
             if (e.Data == null) return;
-            lock (lines) { lines.Add(Json.Deserialize<Dictionary<string, object>>(e.Data)); Monitor.PulseAll(lines); }
+            lock (lines) { lines.Add((Dictionary<string, object>)Json.DeserializeObject(e.Data)); Monitor.PulseAll(lines); }
         };
         Process.Start();
         Process.BeginOutputReadLine();
