@@ -142,7 +142,7 @@ internal static class Shop
     private static Dictionary<string, object> Item(string id)
     {
         object item;
-        return id != null && items.TryGetValue(id, out item) ? (Dictionary<string, object>)item : null;
+        return id != null && items.TryGetValue(id, out item) ? item as Dictionary<string, object> : null;
     }
 
     // One mtop call: token, sign and API checked in that order; ret says which failed.

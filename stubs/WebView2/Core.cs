@@ -61,8 +61,11 @@ namespace Microsoft.Web.WebView2.Core
         {
             data = Path.GetFullPath(data ?? Application.ExecutablePath + ".WebView2");
             Directory.CreateDirectory(data);
-            browser.StartInfo = new ProcessStartInfo(folder == null ? "chromium" : Path.Combine(folder, "chromium"),
-                "--headless --remote-debugging-port=0 --user-data-dir=\"" + data + "\""
+            // Chromium ends with this process, however it ends: a shell waits for the end of the input
+            // that this process holds open, then stops it.
+            browser.StartInfo = new ProcessStartInfo("/bin/sh", "-c '\"$0\" \"$@\" & read line; kill $!' "
+                + (folder == null ? "chromium" : Path.Combine(folder, "chromium"))
+                + " --headless --remote-debugging-port=0 --user-data-dir=\"" + data + "\""
                 + (Environment.UserName == "root" ? " --no-sandbox" : "")
                 + " --disable-background-networking --disable-component-update --disable-sync --no-first-run --disable-gpu"
                 // One renderer for all frames of a page, no back-forward cache (a restored page fires no load),
@@ -84,7 +87,6 @@ namespace Microsoft.Web.WebView2.Core
             browser.Start();
             browser.BeginErrorReadLine();
             browser.BeginOutputReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { browser.Kill(); } catch (Exception) { } };
             if (await Task.WhenAny(listening.Task, Task.Delay(30000)) != listening.Task)
                 throw new TimeoutException("Chromium did not start");
             socket.Options.Proxy = null;
@@ -238,7 +240,7 @@ namespace Microsoft.Web.WebView2.Core
             frames.Clear();
             contexts.Clear();
             await Attach(target);
-            Fire("Target.closeTarget", Json.Serialize(new { targetId = old }), null);
+            CloseTarget(old);
             await Call("Runtime.runIfWaitingForDebugger", "{}");
         }
 
@@ -246,7 +248,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             CoreWebView2 gone;
             environment.Views.TryRemove(session, out gone);
-            Fire("Target.closeTarget", Json.Serialize(new { targetId = TargetId }), null);
+            CloseTarget(TargetId);
         }
 
         internal Task<Dictionary<string, object>> Call(string method, string parameters)
@@ -254,16 +256,22 @@ namespace Microsoft.Web.WebView2.Core
             return environment.Call(method, parameters, session);
         }
 
-        private void Fire(string method, string parameters, string on = "")
+        // A command whose answer nobody waits for.
+        private void Fire(string method, object parameters)
         {
-            environment.Call(method, parameters, on == "" ? session : on).ContinueWith(t => t.Exception);
+            environment.Call(method, Json.Serialize(parameters), session).ContinueWith(t => t.Exception);
+        }
+
+        private void CloseTarget(string target)
+        {
+            environment.Call("Target.closeTarget", Json.Serialize(new { targetId = target }), null).ContinueWith(t => t.Exception);
         }
 
         // Runs on the socket's thread: events go to the control's thread, in order.
         internal void Receive(string method, Dictionary<string, object> parameters)
         {
             if (method == "Fetch.requestPaused" && (string)parameters["frameId"] != TargetId)
-                Fire("Fetch.continueRequest", Json.Serialize(new { requestId = parameters["requestId"] }));
+                Fire("Fetch.continueRequest", new { requestId = parameters["requestId"] });
             else Post(method, parameters);
         }
 
@@ -273,7 +281,7 @@ namespace Microsoft.Web.WebView2.Core
             catch (Exception)
             {
                 if (method == "Fetch.requestPaused")
-                    Fire("Fetch.continueRequest", Json.Serialize(new { requestId = parameters["requestId"] }));
+                    Fire("Fetch.continueRequest", new { requestId = parameters["requestId"] });
             }
         }
 
@@ -286,8 +294,8 @@ namespace Microsoft.Web.WebView2.Core
             {
             case "Fetch.requestPaused":
                 var url = (string)CoreWebView2Environment.Field(p, "request")["url"];
-                if (Starting(url)) Fire("Fetch.continueRequest", Json.Serialize(new { requestId = p["requestId"] }));
-                else Fire("Fetch.failRequest", Json.Serialize(new { requestId = p["requestId"], errorReason = "Aborted" }));
+                if (Starting(url)) Fire("Fetch.continueRequest", new { requestId = p["requestId"] });
+                else Fire("Fetch.failRequest", new { requestId = p["requestId"], errorReason = "Aborted" });
                 break;
             case "Page.frameNavigated":
                 // An error page keeps the address that failed.
@@ -444,7 +452,7 @@ namespace Microsoft.Web.WebView2.Core
             if (NewWindowRequested != null) NewWindowRequested(this, request);
             if (request.Deferral != null) await request.Deferral.Done.Task;
             if (request.NewWindow != null) await request.NewWindow.Adopt(target);
-            else if (request.Handled) Fire("Target.closeTarget", Json.Serialize(new { targetId = target }), null);
+            else if (request.Handled) CloseTarget(target);
         }
 
         internal bool CanGo(int step)
@@ -455,26 +463,26 @@ namespace Microsoft.Web.WebView2.Core
         internal void Go(int step)
         {
             if (CanGo(step))
-                Fire("Page.navigateToHistoryEntry", Json.Serialize(new { entryId = ((Dictionary<string, object>)history[historyIndex + step])["id"] }));
+                Fire("Page.navigateToHistoryEntry", new { entryId = ((Dictionary<string, object>)history[historyIndex + step])["id"] });
         }
 
-        internal void Reload() { Fire("Page.reload", "{}"); }
-        internal void Stop() { Fire("Page.stopLoading", "{}"); }
+        internal void Reload() { Fire("Page.reload", new { }); }
+        internal void Stop() { Fire("Page.stopLoading", new { }); }
 
         internal void Zoom(double factor)
         {
-            if (factor == 1) Fire("Emulation.clearDeviceMetricsOverride", "{}");
-            else Fire("Emulation.setDeviceMetricsOverride", Json.Serialize(new
+            if (factor == 1) Fire("Emulation.clearDeviceMetricsOverride", new { });
+            else Fire("Emulation.setDeviceMetricsOverride", new
             {
                 width = (int)Math.Round(800 / factor), height = (int)Math.Round(600 / factor), deviceScaleFactor = factor, mobile = false
-            }));
+            });
         }
 
         // http(s) documents meet NavigationStarting when Chromium requests them; other schemes here.
         public void Navigate(string uri)
         {
             if (uri.StartsWith("http:") || uri.StartsWith("https:") || Starting(uri))
-                Fire("Page.navigate", Json.Serialize(new { url = uri }));
+                Fire("Page.navigate", new { url = uri });
         }
 
         // The script's value as JSON text; "null" for undefined, for what JSON cannot hold, or a throw.
@@ -519,7 +527,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void RemoveScriptToExecuteOnDocumentCreated(string id)
         {
-            Fire("Page.removeScriptToEvaluateOnNewDocument", Json.Serialize(new { identifier = id }));
+            Fire("Page.removeScriptToEvaluateOnNewDocument", new { identifier = id });
         }
     }
 
