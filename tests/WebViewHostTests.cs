@@ -79,6 +79,12 @@ public class WebViewHostTests
             Assert.Equal("\"two\"", program.Result(3)["value"]);
             program.Command("scripts", new { id = 4, op = "frames", script = "document.body.firstChild.tagName" });
             Assert.Equal("[{\"id\":1,\"value\":\"\\\"I\\\"\"},{\"id\":2,\"value\":\"\\\"B\\\"\"}]", program.Result(4)["value"]);
+
+            // A new page destroys the old frames; their numbers are not used again.
+            program.Command("scripts", new { op = "html", html = "<iframe srcdoc='<u>three</u>'></iframe>" });
+            program.Event("loaded");
+            program.Command("scripts", new { id = 5, op = "frames", script = "document.body.textContent" });
+            Assert.Equal("[{\"id\":3,\"value\":\"\\\"three\\\"\"}]", program.Result(5)["value"]);
         }
     }
 
