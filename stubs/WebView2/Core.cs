@@ -193,7 +193,6 @@ namespace Microsoft.Web.WebView2.Core
         private CoreWebView2WebErrorStatus? failure;
         private int historyIndex;
         private object[] history = new object[0];
-        private Task historyRead = Task.FromResult(0);
         private string popupUrl, popupTarget;
 
         internal string TargetId { get; private set; }
@@ -241,7 +240,6 @@ namespace Microsoft.Web.WebView2.Core
             contexts.Clear();
             await Attach(target);
             CloseTarget(old);
-            await Call("Runtime.runIfWaitingForDebugger", "{}");
         }
 
         internal void Close()
@@ -310,8 +308,7 @@ namespace Microsoft.Web.WebView2.Core
                 // Completed once the history is read, so CanGoBack already counts this page.
                 var status = failure;
                 failure = null;
-                historyRead = ReadHistory();
-                historyRead.ContinueWith(t => Completed(status == null, status ?? CoreWebView2WebErrorStatus.Unknown),
+                ReadHistory().ContinueWith(t => Completed(status == null, status ?? CoreWebView2WebErrorStatus.Unknown),
                     TaskScheduler.FromCurrentSynchronizationContext());
                 break;
             case "Page.frameAttached":
@@ -429,7 +426,8 @@ namespace Microsoft.Web.WebView2.Core
                 Source = url;
                 if (SourceChanged != null) SourceChanged(this, new CoreWebView2SourceChangedEventArgs());
             }
-            historyRead = ReadHistory();
+            // A navigation within the document changes the history without a load.
+            _ = ReadHistory();
         }
 
         private async Task ReadHistory()
