@@ -3,7 +3,7 @@
 // answers from items.json beside it: the item pages (item.taobao.com, detail.tmall.com), a sign-in
 // page (login.taobao.com) that issues the _m_h5_tk token cookie, and the mtop APIs getdetail/6.0,
 // getdesc/7.0 and pcdetail/1.0 (h5api.m.taobao.com) as JSONP, after checking the token and the sign.
-// Other hosts are refused.
+// Other hosts are not served.
 // Usage: Taobao.exe <port> <certificate.pfx>
 using System;
 using System.Collections.Generic;
