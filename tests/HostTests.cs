@@ -10,7 +10,7 @@ public class HostTests
         return new Program("Host", parent.ToInt64() + " $folder " + proxy);
     }
 
-    static object Answer(Program host, int id, object command)
+    static object Answer(Program host, int id)
     {
         var answer = host.Result(id);
         Assert.False(answer.ContainsKey("error"), answer.ContainsKey("error") ? (string)answer["error"] : "");
@@ -41,16 +41,16 @@ public class HostTests
             Assert.Equal("工作台输入窗口尚未就绪", host.Result(1)["error"]);
 
             host.Command(new { id = 2, action = "bounds", x = 10, y = 20, width = 300, height = 200, visible = true });
-            Assert.Equal(true, Answer(host, 2, null));
+            Assert.Equal(true, Answer(host, 2));
             X11.XSync(X11.Display, false);
             Assert.Equal(new[] { 10, 20, 300, 200, 1 }, X11.Geometry(window));
             host.Command(new { id = 3, action = "bounds", x = 10, y = 20, width = 0, height = 200, visible = false });
-            Answer(host, 3, null);
+            Answer(host, 3);
             Assert.Equal(new[] { 10, 20, 1, 200, 0 }, X11.Geometry(window));
 
             var workspace = X11.Window(parent, "Chrome_RenderWidgetHostHWND");
             host.Command(new { id = 4, action = "workspace-focus" });
-            var focused = (Dictionary<string, object>)Answer(host, 4, null);
+            var focused = (Dictionary<string, object>)Answer(host, 4);
             Assert.Equal(workspace.ToInt64(), Convert.ToInt64(focused["workspace"]));
             Assert.Equal(workspace.ToInt64(), Convert.ToInt64(focused["focus"]));
         }
@@ -69,7 +69,7 @@ public class HostTests
         {
             host.Wait(e => Kind(e) == "ready");
             host.Command(new { id = 1, action = "navigate", url = pages.Root + "a" });
-            Answer(host, 1, null);
+            Answer(host, 1);
             Assert.Equal(pages.Root + "a", Navigation(host, true)["url"]);
             var loaded = Navigation(host, false);
             Assert.Equal(pages.Root + "a", loaded["url"]);
@@ -108,23 +108,23 @@ public class HostTests
             host.Command(new { id = 1, action = "navigate", url = pages.Root + "a" });
             Navigation(host, false);
             host.Command(new { id = 2, action = "execute", expression = "Promise.resolve({mark, width: innerWidth})" });
-            var page = (Dictionary<string, object>)Answer(host, 2, null);
+            var page = (Dictionary<string, object>)Answer(host, 2);
             Assert.Equal("page", page["mark"]);
             host.Command(new { id = 3, action = "execute", expression = "typeof mark", isolated = true });
-            Assert.Equal("undefined", Answer(host, 3, null));
+            Assert.Equal("undefined", Answer(host, 3));
             host.Command(new { id = 4, action = "execute", expression = "nothing.here" });
             Assert.StartsWith("网页脚本执行失败：", (string)host.Result(4)["error"]);
 
             host.Command(new { id = 5, action = "zoom", factor = 2 });
             Assert.Equal(2, Convert.ToInt32(host.Wait(e => Kind(e) == "zoom")["value"]));
-            Assert.Equal(2, Convert.ToInt32(Answer(host, 5, null)));
+            Assert.Equal(2, Convert.ToInt32(Answer(host, 5)));
             host.Command(new { id = 6, action = "execute", expression = "innerWidth" });
-            Assert.Equal(Convert.ToInt32(page["width"]) / 2, Convert.ToInt32(Answer(host, 6, null)));
+            Assert.Equal(Convert.ToInt32(page["width"]) / 2, Convert.ToInt32(Answer(host, 6)));
             host.Command(new { id = 7, action = "zoom", factor = 3.5 });
             Assert.Equal("缩放范围为25%到300%", host.Result(7)["error"]);
 
             host.Command(new { id = 8, action = "snapshot" });
-            var png = Convert.FromBase64String(((string)Answer(host, 8, null)).Substring("data:image/png;base64,".Length));
+            var png = Convert.FromBase64String(((string)Answer(host, 8)).Substring("data:image/png;base64,".Length));
             using (var image = new System.Drawing.Bitmap(new System.IO.MemoryStream(png)))
                 Assert.Equal(800, image.Width);
         }
@@ -138,17 +138,17 @@ public class HostTests
         {
             host.Wait(e => Kind(e) == "ready");
             host.Command(new { id = 1, action = "session-restore", origin = pages.Root.TrimEnd('/'), entries = new[] { new[] { "token", "t1" } } });
-            Answer(host, 1, null);
+            Answer(host, 1);
             host.Command(new { id = 2, action = "navigate", url = pages.Root + "a" });
             Navigation(host, false);
             host.Command(new { id = 3, action = "execute", expression = "sessionStorage.getItem('token')" });
-            Assert.Equal("t1", Answer(host, 3, null));
+            Assert.Equal("t1", Answer(host, 3));
             host.Command(new { id = 4, action = "session-restore", origin = "ftp://x", entries = new object[0] });
             Assert.Equal("无效会话来源", host.Result(4)["error"]);
 
             int blank = host.Pages().Count(url => url == "about:blank");
             host.Command(new { id = 5, action = "execute", expression = "window.open('" + pages.Root + "login'); window.open('mailto:x@example.com'); 1" });
-            Answer(host, 5, null);
+            Answer(host, 5);
             System.Threading.Thread.Sleep(3000);
             var open = host.Pages();
             Assert.Contains(pages.Root + "login", open);

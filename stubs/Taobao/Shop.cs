@@ -133,10 +133,8 @@ internal static class Shop
             status = "404 Not Found";
             body = "not found";
         }
-        var bytes = Encoding.UTF8.GetBytes(body);
-        Write(stream, "HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + bytes.Length + "\r\n" + headers + "\r\n");
-        stream.Write(bytes, 0, bytes.Length);
-        stream.Flush();
+        Write(stream, "HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + Encoding.UTF8.GetByteCount(body)
+            + "\r\n" + headers + "\r\n" + body);
     }
 
     private static Dictionary<string, object> Item(string id)

@@ -268,9 +268,13 @@ namespace Microsoft.Web.WebView2.Core
         // Runs on the socket's thread: events go to the control's thread, in order.
         internal void Receive(string method, Dictionary<string, object> parameters)
         {
-            if (method == "Fetch.requestPaused" && (string)parameters["frameId"] != TargetId)
-                Fire("Fetch.continueRequest", new { requestId = parameters["requestId"] });
+            if (method == "Fetch.requestPaused" && (string)parameters["frameId"] != TargetId) Continue(parameters);
             else Post(method, parameters);
+        }
+
+        private void Continue(Dictionary<string, object> paused)
+        {
+            Fire("Fetch.continueRequest", new { requestId = paused["requestId"] });
         }
 
         internal void Post(string method, Dictionary<string, object> parameters)
@@ -278,8 +282,7 @@ namespace Microsoft.Web.WebView2.Core
             try { control.BeginInvoke((Action)(() => Handle(method, parameters))); }
             catch (Exception)
             {
-                if (method == "Fetch.requestPaused")
-                    Fire("Fetch.continueRequest", new { requestId = parameters["requestId"] });
+                if (method == "Fetch.requestPaused") Continue(parameters);
             }
         }
 
@@ -292,7 +295,7 @@ namespace Microsoft.Web.WebView2.Core
             {
             case "Fetch.requestPaused":
                 var url = (string)CoreWebView2Environment.Field(p, "request")["url"];
-                if (Starting(url)) Fire("Fetch.continueRequest", new { requestId = p["requestId"] });
+                if (Starting(url)) Continue(p);
                 else Fire("Fetch.failRequest", new { requestId = p["requestId"], errorReason = "Aborted" });
                 break;
             case "Page.frameNavigated":
@@ -367,12 +370,9 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     // A failed document shows an error page whose load completes the navigation;
                     // a cancelled one completes it at once.
-                    failure = Status((string)p["errorText"]);
-                    if (failure == CoreWebView2WebErrorStatus.OperationCanceled)
-                    {
-                        failure = null;
-                        Completed(false, CoreWebView2WebErrorStatus.OperationCanceled);
-                    }
+                    var error = Status((string)p["errorText"]);
+                    if (error == CoreWebView2WebErrorStatus.OperationCanceled) Completed(false, error);
+                    else failure = error;
                 }
                 break;
             case "Inspector.targetCrashed":
