@@ -255,6 +255,8 @@ internal class Host : Form
             }
             else if (action == "session-restore")
             {
+                // A newer restore replaces one still waiting for its origin, whose script goes.
+                if (sessionRestoreScript != null) { web.CoreWebView2.RemoveScriptToExecuteOnDocumentCreated(sessionRestoreScript); sessionRestoreScript = null; }
                 sessionRestoreOrigin = (string)message["origin"];
                 Uri root = new Uri(sessionRestoreOrigin);
                 if (root.Scheme != "https" && root.Scheme != "http") throw new Exception("无效会话来源");

@@ -137,12 +137,14 @@ public class HostTests
         using (var host = Host(IntPtr.Zero))
         {
             host.Wait(e => Kind(e) == "ready");
+            host.Command(new { id = 0, action = "session-restore", origin = pages.Root.TrimEnd('/'), entries = new[] { new[] { "stale", "t0" } } });
+            Answer(host, 0);
             host.Command(new { id = 1, action = "session-restore", origin = pages.Root.TrimEnd('/'), entries = new[] { new[] { "token", "t1" } } });
             Answer(host, 1);
             host.Command(new { id = 2, action = "navigate", url = pages.Root + "a" });
             Navigation(host, false);
-            host.Command(new { id = 3, action = "execute", expression = "sessionStorage.getItem('token')" });
-            Assert.Equal("t1", Answer(host, 3));
+            host.Command(new { id = 3, action = "execute", expression = "JSON.stringify(sessionStorage)" });
+            Assert.Equal("{\"token\":\"t1\"}", Answer(host, 3));
             host.Command(new { id = 4, action = "session-restore", origin = "ftp://x", entries = new object[0] });
             Assert.Equal("无效会话来源", host.Result(4)["error"]);
 
