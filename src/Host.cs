@@ -288,12 +288,11 @@ internal class Host : Form
                     if (!requestContext.HasValue)
                     {
                         ulong observedNavigation = navigationId;
-                        JavaScriptSerializer serializer = json;
                         string frames = await web.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.getFrameTree", "{}");
-                        Dictionary<string, object> tree = serializer.Deserialize<Dictionary<string, object>>(frames);
+                        Dictionary<string, object> tree = json.Deserialize<Dictionary<string, object>>(frames);
                         Dictionary<string, object> root = (Dictionary<string, object>)((Dictionary<string, object>)tree["frameTree"])["frame"];
-                        string world = await web.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.createIsolatedWorld", json.Serialize(new { frameId = (string)root["id"], worldName = "melritro-background-requests" }));
-                        Dictionary<string, object> created = serializer.Deserialize<Dictionary<string, object>>(world);
+                        string world = await web.CoreWebView2.CallDevToolsProtocolMethodAsync("Page.createIsolatedWorld", json.Serialize(new { frameId = root["id"], worldName = "melritro-background-requests" }));
+                        Dictionary<string, object> created = json.Deserialize<Dictionary<string, object>>(world);
                         // A navigation that started while the isolated world was being created
                         // makes the new context belong to the old document, so it is discarded
                         // instead of cached.
@@ -303,7 +302,7 @@ internal class Host : Form
                     information["contextId"] = requestContext.Value;
                 }
                 string output = await web.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", json.Serialize(information));
-                string responseText = output; var response = json.Deserialize<Dictionary<string, object>>(responseText);
+                var response = json.Deserialize<Dictionary<string, object>>(output);
                 if (response.ContainsKey("exceptionDetails"))
                     throw new Exception("网页脚本执行失败：" + json.Serialize(response["exceptionDetails"]));
                 var evaluated = (Dictionary<string, object>)response["result"];
