@@ -35,13 +35,13 @@ internal class Host : Form
     private static extern IntPtr SetParent(IntPtr child, IntPtr parent);
 
     [DllImport("user32.dll")]
-    private static extern int SetWindowLong(IntPtr h, int n, int v);
+    private static extern int SetWindowLong(IntPtr h, int index, int value);
 
     [DllImport("user32.dll")]
-    private static extern bool SetWindowPos(IntPtr h, IntPtr a, int x, int y, int w, int z, uint f);
+    private static extern bool SetWindowPos(IntPtr h, IntPtr insertAfter, int x, int y, int width, int height, uint flags);
 
     [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr h, int c);
+    private static extern bool ShowWindow(IntPtr h, int command);
 
     [DllImport("user32.dll")]
     private static extern IntPtr SetFocus(IntPtr h);
