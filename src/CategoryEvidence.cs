@@ -148,12 +148,12 @@ public static class CategoryEvidence {
       Dictionary<string,object> container=Child(Child(Child(parsed,"data"),"components"),"componentData");
       if(container==null) return null;
       List<string> keys=new List<string>();
-      foreach(string raw in container.Keys){ string key=raw;if(key.Contains("detail_pic_"))keys.Add(key); }
+      foreach(string key in container.Keys){ if(key.Contains("detail_pic_"))keys.Add(key); }
       // Orders keys by their trailing number, so detail_pic_10 follows detail_pic_2. Keys with no
       // trailing digits count as 0.
       keys.Sort(delegate(string a,string b){ int x,y;int.TryParse(Regex.Match(a,@"\d+$").Value,out x);int.TryParse(Regex.Match(b,@"\d+$").Value,out y);return x.CompareTo(y); });
       List<string> images=new List<string>();
-      foreach(string raw in keys){ string key=raw; string u=MediaUrl(Value(Child(Child(container,key),"model"),"picUrl")); if(u!="" && !images.Contains(u))images.Add(u); }
+      foreach(string key in keys){ string u=MediaUrl(Value(Child(Child(container,key),"model"),"picUrl")); if(u!="" && !images.Contains(u))images.Add(u); }
       // The rich-text HTML is read only when no picture component produced an image. Attribute
       // values are HTML-decoded, so "&amp;" becomes "&".
       if(images.Count==0){
