@@ -15,8 +15,8 @@ public static class CategoryEvidence {
   public static bool DetailResponse(string url){
     Uri u;if(!Uri.TryCreate(url,UriKind.Absolute,out u) || u.Scheme!="https") return false;
     // The leading dot keeps look-alike hosts such as "xtaobao.com" from matching.
-    bool dom=u.Host=="taobao.com" || u.Host.EndsWith(".taobao.com") || u.Host=="tmall.com" || u.Host.EndsWith(".tmall.com");
-    return dom && u.AbsolutePath.StartsWith("/h5/mtop.") && u.AbsolutePath.IndexOf("detail",StringComparison.OrdinalIgnoreCase)>=0;
+    bool shopDomain=u.Host=="taobao.com" || u.Host.EndsWith(".taobao.com") || u.Host=="tmall.com" || u.Host.EndsWith(".tmall.com");
+    return shopDomain && u.AbsolutePath.StartsWith("/h5/mtop.") && u.AbsolutePath.IndexOf("detail",StringComparison.OrdinalIgnoreCase)>=0;
   }
   static Dictionary<string,object> Obj(object v){ return v as Dictionary<string,object>; }
   static string Value(Dictionary<string,object> d,string key){ object v; return d!=null && d.TryGetValue(key,out v)? Convert.ToString(v):""; }
