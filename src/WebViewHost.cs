@@ -44,9 +44,9 @@ internal class WebViewHost : Form
         lock (outputLock)
         {
             // 每条事件自带通道标识。
-            var event_value = Serializer().Deserialize<Dictionary<string, object>>(Serializer().Serialize(value));
-            event_value["channel"] = channel;
-            Console.WriteLine(Serializer().Serialize(event_value));
+            var eventValue = Serializer().Deserialize<Dictionary<string, object>>(Serializer().Serialize(value));
+            eventValue["channel"] = channel;
+            Console.WriteLine(Serializer().Serialize(eventValue));
             Console.Out.Flush();
         }
     }
@@ -147,15 +147,15 @@ internal class WebViewHost : Form
 
     private async Task QueryCategory(bool description = false, bool video = false)
     {
-        var detail = CategoryEvidence.ItemId(web.Source.ToString());
-        if (detail == "" || detail != categoryTarget)
+        var itemId = CategoryEvidence.ItemId(web.Source.ToString());
+        if (itemId == "" || itemId != categoryTarget)
             throw new InvalidOperationException("请先打开目标商品详情页");
         string api = video ? "mtop.taobao.pcdetail.data.get"
             : (description ? "mtop.taobao.detail.getdesc" : "mtop.taobao.detail.getdetail");
-        string protocol = video ? "1.0" : (description ? "7.0" : "6.0");
-        var origin = "https://h5api.m.taobao.com/h5/" + api + "/" + protocol + "/";
+        string version = video ? "1.0" : (description ? "7.0" : "6.0");
+        var endpoint = "https://h5api.m.taobao.com/h5/" + api + "/" + version + "/";
         string token = "";
-        foreach (var cookie in await web.CoreWebView2.CookieManager.GetCookiesAsync(origin))
+        foreach (var cookie in await web.CoreWebView2.CookieManager.GetCookiesAsync(endpoint))
             if (cookie.Name == "_m_h5_tk") token = cookie.Value.Split('_')[0];
         if (token == "")
         {
@@ -165,19 +165,19 @@ internal class WebViewHost : Form
         var payload = video
             ? Serializer().Serialize(new
             {
-                id = detail,
+                id = itemId,
                 detail_v = "3.3.2",
                 exParams = Serializer().Serialize(new
                 {
-                    id = detail,
-                    qq_pp = "id=" + detail,
+                    id = itemId,
+                    qq_pp = "id=" + itemId,
                     refpid = "https://item.taobao.com",
                     ut_sk = "/item.htm"
                 })
             })
             : (description
-                ? Serializer().Serialize(new { id = detail, detail_v = "3.3.0", ignoreNestedData = "true" })
-                : Serializer().Serialize(new { id = detail }));
+                ? Serializer().Serialize(new { id = itemId, detail_v = "3.3.0", ignoreNestedData = "true" })
+                : Serializer().Serialize(new { id = itemId }));
         // Milliseconds since the Unix epoch in UTC. The same string goes into both the signature
         // and the query, so it must not be recomputed between them.
         var timestamp = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
@@ -189,7 +189,7 @@ internal class WebViewHost : Form
             sign = BitConverter.ToString(hash.ComputeHash(
                 Encoding.UTF8.GetBytes(token + "&" + timestamp + "&" + appKey + "&" + payload)))
                 .Replace("-", "").ToLowerInvariant();
-        string url = origin + "?jsv=2.7.5&api=" + api + "&v=" + protocol
+        string url = endpoint + "?jsv=2.7.5&api=" + api + "&v=" + version
             + "&type=jsonp&dataType=jsonp&callback=mtopjsonp17&appKey=" + appKey
             + "&t=" + timestamp + "&sign=" + sign
             + "&data=" + Uri.EscapeDataString(payload);
@@ -216,12 +216,12 @@ internal class WebViewHost : Form
             request.Referer = web.Source.ToString();
             request.UserAgent = web.CoreWebView2.Settings.UserAgent;
             request.CookieContainer = new CookieContainer(1000, 300, 16384);
-            foreach (var cookie in await web.CoreWebView2.CookieManager.GetCookiesAsync(origin))
-                request.CookieContainer.Add(new Uri(origin), new Cookie(cookie.Name, cookie.Value, "/"));
+            foreach (var cookie in await web.CoreWebView2.CookieManager.GetCookiesAsync(endpoint))
+                request.CookieContainer.Add(new Uri(endpoint), new Cookie(cookie.Name, cookie.Value, "/"));
             bool credentials = false;
             // Each copied cookie is given path "/". The request is sent only if the token cookie
             // read back from the container still matches the token that was signed.
-            foreach (Cookie cookie in request.CookieContainer.GetCookies(new Uri(origin)))
+            foreach (Cookie cookie in request.CookieContainer.GetCookies(new Uri(endpoint)))
                 if (cookie.Name == "_m_h5_tk" && cookie.Value.Split('_')[0] == token) credentials = true;
             if (!credentials)
             {
@@ -258,12 +258,12 @@ internal class WebViewHost : Form
                     // The target can change while the request is in flight, because other commands
                     // run during each await. A newer generation or a different item on the page
                     // drops this response without any event.
-                    if (generation != categoryGeneration || CategoryEvidence.ItemId(web.Source.ToString()) != detail)
+                    if (generation != categoryGeneration || CategoryEvidence.ItemId(web.Source.ToString()) != itemId)
                         return;
                     string text = new string(buffer, 0, total);
                     Dictionary<string, object> media = video
-                        ? CategoryEvidence.Video(text, detail)
-                        : CategoryEvidence.Description(text, url, detail);
+                        ? CategoryEvidence.Video(text, itemId)
+                        : CategoryEvidence.Description(text, url, itemId);
                     if (media != null)
                         Send(new { @event = "media_evidence", value = media });
                     else
@@ -306,14 +306,14 @@ internal class WebViewHost : Form
     {
         // The target and generation are read before the body is awaited. The check after parsing
         // uses these copies to drop responses that belong to an earlier target.
-        var source = categoryTarget;
+        var target = categoryTarget;
         var generation = categoryGeneration;
         // A response is accepted when its own URL carries the target item id. Otherwise it is
         // accepted only when the page shows the target item and the URL is a detail response. An
         // empty target accepts nothing.
-        bool channelMatch = CategoryEvidence.ItemId(e.Request.Uri) == source && source != "";
-        if (source == "" || !(channelMatch
-            || (CategoryEvidence.ItemId(web.Source.ToString()) == source
+        bool itemDocument = CategoryEvidence.ItemId(e.Request.Uri) == target && target != "";
+        if (target == "" || !(itemDocument
+            || (CategoryEvidence.ItemId(web.Source.ToString()) == target
                 && CategoryEvidence.DetailResponse(e.Request.Uri)))) return;
         try
         {
@@ -341,14 +341,14 @@ internal class WebViewHost : Form
                         total += read;
                     if (total == buffer.Length) return;
                     string body = new string(buffer, 0, total);
-                    var evidence = channelMatch
-                        ? CategoryEvidence.ParseDocument(body, source)
-                        : CategoryEvidence.Parse(body, source);
-                    if (generation != categoryGeneration || CategoryEvidence.ItemId(web.Source.ToString()) != source)
+                    var evidence = itemDocument
+                        ? CategoryEvidence.ParseDocument(body, target)
+                        : CategoryEvidence.Parse(body, target);
+                    if (generation != categoryGeneration || CategoryEvidence.ItemId(web.Source.ToString()) != target)
                         return;
                     if (new Uri(e.Request.Uri).AbsolutePath == "/h5/mtop.taobao.detail.getdesc/7.0/")
                     {
-                        var media = CategoryEvidence.Description(body, e.Request.Uri, source);
+                        var media = CategoryEvidence.Description(body, e.Request.Uri, target);
                         if (media != null)
                             Send(new { @event = "media_evidence", value = media });
                         else
@@ -369,7 +369,7 @@ internal class WebViewHost : Form
                         @event = "category_status",
                         value = "详情响应已收到，未发现与当前商品匹配的明确类目字段",
                         value2 = new Uri(e.Request.Uri).GetLeftPart(UriPartial.Path),
-                        value3 = channelMatch ? CategoryEvidence.DocumentStructure(body) : CategoryEvidence.Structure(body)
+                        value3 = itemDocument ? CategoryEvidence.DocumentStructure(body) : CategoryEvidence.Structure(body)
                     });
                 }
             }
